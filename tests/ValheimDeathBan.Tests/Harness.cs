@@ -92,6 +92,13 @@ namespace ValheimDeathBan.Tests
             }
         }
 
+        // Runs frames for a while.
+        internal void Run(float seconds)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            Until(() => clock.Elapsed.TotalSeconds >= seconds, seconds + 1f);
+        }
+
         // Runs a coroutine to its end without waiting.
         internal static void Drain(IEnumerator routine) { while (routine.MoveNext()) { } }
 
