@@ -242,7 +242,7 @@ public sealed class ZNet
             }
         }) { IsBackground = true }.Start();
         int bound = ((IPEndPoint)_listener.LocalEndpoint).Port;
-        Console.WriteLine("[Game] Dedicated server listening on 127.0.0.1:" + bound + ".");
+        Console.WriteLine("[Game] Server listening on 127.0.0.1:" + bound + ".");
         return bound;
     }
 
