@@ -53,9 +53,9 @@ public sealed class ZSocket
 {
     internal readonly TcpClient Client;
     internal readonly Stream Stream;
-    readonly string _hostName;
-    internal ZSocket(TcpClient client, string hostName) { Client = client; Stream = client.GetStream(); _hostName = hostName; }
-    public string GetHostName() { return _hostName; }
+    internal string HostName;
+    internal ZSocket(TcpClient client) { Client = client; Stream = client.GetStream(); }
+    public string GetHostName() { return HostName; }
 
     internal void Send(byte[] frame)
     {
@@ -234,10 +234,11 @@ public sealed class ZNet
                 try { client = _listener.AcceptTcpClient(); } catch (Exception) { return; }
                 new Thread(() =>
                 {
-                    ZSocket probe = new ZSocket(client, null);
-                    byte[] hello = probe.Receive();
+                    ZSocket socket = new ZSocket(client);
+                    byte[] hello = socket.Receive();
                     if (hello == null) { client.Close(); return; }
-                    Inbox.Enqueue(() => Accept(new ZSocket(client, Encoding.UTF8.GetString(hello)), false));
+                    socket.HostName = Encoding.UTF8.GetString(hello);
+                    Inbox.Enqueue(() => Accept(socket, false));
                 }) { IsBackground = true }.Start();
             }
         }) { IsBackground = true }.Start();
@@ -249,7 +250,7 @@ public sealed class ZNet
     internal void Connect(string host, int port, string account, string name, ZDOID character)
     {
         TcpClient client = new TcpClient(host, port);
-        ZSocket socket = new ZSocket(client, host + ":" + port);
+        ZSocket socket = new ZSocket(client) { HostName = host + ":" + port };
         socket.Send(Encoding.UTF8.GetBytes(account));
         Accept(socket, true).m_rpc.Invoke("PeerInfo", name, character);
     }

@@ -71,7 +71,7 @@ namespace ValheimDeathBan.Tests
             if (_port == 0) _port = ZNet.instance.Listen(0);
             TcpClient client = new TcpClient("127.0.0.1", _port);
             _clients.Add(client);
-            ZSocket socket = new ZSocket(client, "server");
+            ZSocket socket = new ZSocket(client);
             socket.Send(Encoding.UTF8.GetBytes(account));
             ZDOID character = new ZDOID(Random.Shared.NextInt64(1, long.MaxValue), 1);
             new ZRpc(socket).Invoke("PeerInfo", name, character);
