@@ -189,6 +189,7 @@ namespace UnityEngine
         const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly List<MonoBehaviour> Behaviours = new List<MonoBehaviour>();
         static readonly List<Routine> Routines = new List<Routine>();
+        static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         sealed class Routine { internal MonoBehaviour Owner; internal IEnumerator Body; internal float ResumeAt; }
 
@@ -225,7 +226,8 @@ namespace UnityEngine
 
         static void Call(MonoBehaviour behaviour, string message)
         {
-            MethodInfo method = behaviour.GetType().GetMethod(message, Any, null, Type.EmptyTypes, null);
+            MethodInfo method;
+            if (!Messages.TryGetValue((behaviour.GetType(), message), out method)) Messages[(behaviour.GetType(), message)] = method = behaviour.GetType().GetMethod(message, Any, null, Type.EmptyTypes, null);
             try { method?.Invoke(behaviour, null); }
             catch (TargetInvocationException e) { Console.WriteLine("[Error:Engine] " + message + ": " + e.InnerException); }
         }
