@@ -24,7 +24,7 @@ namespace UnityEngine
             foreach (Component c in go.Components) { Engine.Remove(c); Live.Remove(c); }
             Live.Remove(go);
         }
-        internal static IEnumerable<Object> All(Type type) { return Live.Where(type.IsInstanceOfType).ToArray(); }
+        internal static Object[] All(Type type) { return Live.Where(type.IsInstanceOfType).ToArray(); }
     }
 
     public sealed class GameObject : Object
@@ -36,7 +36,7 @@ namespace UnityEngine
         {
             this.name = name;
             transform = (Transform)AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
-            foreach (Type type in components) if (type != typeof(RectTransform)) AddComponent(type);
+            foreach (Type type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
         public bool activeSelf { get { return _active; } }
         public void SetActive(bool value)
@@ -58,15 +58,10 @@ namespace UnityEngine
         public T GetComponent<T>() { return Components.OfType<T>().FirstOrDefault(); }
         internal GameObject Clone(Transform parent)
         {
-            GameObject copy = new GameObject(name + "(Clone)");
+            GameObject copy = new GameObject(name + "(Clone)", transform.GetType());
             copy._active = _active;
-            copy.Components.Clear();
-            foreach (Component c in Components)
-            {
-                Component twin = c.CloneFor(copy);
-                copy.Components.Add(twin);
-                if (twin is Transform t) copy.transform = t;
-            }
+            foreach (Component c in Components) if (!(c is Transform)) copy.Components.Add(c.CloneFor(copy));
+            if (transform is RectTransform from) { RectTransform to = (RectTransform)copy.transform; to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax; to.pivot = from.pivot; to.sizeDelta = from.sizeDelta; to.anchoredPosition = from.anchoredPosition; }
             copy.transform.parent = parent;
             return copy;
         }
@@ -97,13 +92,6 @@ namespace UnityEngine
             set { _parent?.Children.Remove(this); _parent = value; value?.Children.Add(this); }
         }
         public void SetAsLastSibling() { if (_parent != null) { _parent.Children.Remove(this); _parent.Children.Add(this); } }
-        internal override Component CloneFor(GameObject owner)
-        {
-            Transform copy = (Transform)Activator.CreateInstance(GetType(), true);
-            copy.gameObject = owner;
-            if (this is RectTransform from) { RectTransform to = (RectTransform)copy; to.anchorMin = from.anchorMin; to.anchorMax = from.anchorMax; to.pivot = from.pivot; to.sizeDelta = from.sizeDelta; to.anchoredPosition = from.anchoredPosition; }
-            return copy;
-        }
     }
 
     public sealed class RectTransform : Transform
@@ -146,7 +134,7 @@ namespace UnityEngine
 
     public static class Resources
     {
-        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.All(type).ToArray(); }
+        public static Object[] FindObjectsOfTypeAll(Type type) { return Object.All(type); }
     }
 
     public static class Time
