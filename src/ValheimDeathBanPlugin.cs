@@ -262,11 +262,9 @@ namespace ValheimDeathBan
                     bool exempt = !BanAdmins.Value && DeathBanUtil.IsAdmin(watch.Host);
                     bool attempt = BanOnDeath.Value;
                     watch.DeathRegistered = true;
-                    if ((exempt || !attempt || _pendingBans.Add(watch.Host)))
-                    {
-                        Log.LogInfo(string.Format("Server death confirmed: player='{0}', id='{1}', character={2}, admin_exempt={3}.", Clean(watch.PlayerName), Clean(watch.Host), item.Key, exempt));
-                        StartCoroutine(ProcessDeath(item.Key, watch.PlayerName, watch.Host, exempt, attempt));
-                    }
+                    bool banPending = !(exempt || !attempt || _pendingBans.Add(watch.Host));
+                    Log.LogInfo(string.Format("Server death confirmed: player='{0}', id='{1}', character={2}, admin_exempt={3}.", Clean(watch.PlayerName), Clean(watch.Host), item.Key, exempt));
+                    StartCoroutine(ProcessDeath(item.Key, watch.PlayerName, watch.Host, exempt, attempt, banPending));
                 }
             }
             foreach (ZDOID id in remove) _characters.Remove(id);
@@ -367,7 +365,7 @@ namespace ValheimDeathBan
             catch (Exception e) { Log.LogWarning("Could not report death reason: " + e.Message); }
         }
 
-        internal IEnumerator ProcessDeath(ZDOID characterId, string playerName, string host, bool exempt, bool banOnDeath)
+        internal IEnumerator ProcessDeath(ZDOID characterId, string playerName, string host, bool exempt, bool banOnDeath, bool banPending)
         {
             ZNet deathNet = ZNet.instance;
             try
@@ -397,6 +395,7 @@ namespace ValheimDeathBan
             if (exempt) { NotifyDeath(playerName, host, reason, "Администратор — освобождён от бана", diedAt); yield break; }
             if (!Enabled.Value) { NotifyDeath(playerName, host, reason, "Бан не применён: мод отключён", diedAt); yield break; }
             if (!banOnDeath || !BanOnDeath.Value) { NotifyDeath(playerName, host, reason, "Бан не применён: BanOnDeath отключён", diedAt); yield break; }
+            if (banPending) { NotifyDeath(playerName, host, reason, "Бан уже применяется после прошлой смерти", diedAt); yield break; }
 
             float remaining = delay - (Time.realtimeSinceStartup - start);
             if (remaining > 0f) yield return new WaitForSecondsRealtime(remaining);
@@ -433,7 +432,7 @@ namespace ValheimDeathBan
             }
             finally
             {
-                if (!exempt && banOnDeath) _pendingBans.Remove(host);
+                if (!exempt && banOnDeath && !banPending) _pendingBans.Remove(host);
             }
         }
 

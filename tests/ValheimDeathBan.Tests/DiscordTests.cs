@@ -44,7 +44,7 @@ namespace ValheimDeathBan.Tests
             {
                 Webhook webhook = new Webhook();
                 Http.SetValue(typeof(ValheimDeathBanPlugin).GetField("_discord", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(game.Plugin), new HttpClient(webhook));
-                InProcessGame.Drain(game.Plugin.ProcessDeath(new ZDOID(1L, 1U), "Bob", "76561198000000001", false, true));
+                InProcessGame.Drain(game.Plugin.ProcessDeath(new ZDOID(1L, 1U), "Bob", "76561198000000001", false, true, false));
                 Within(() => webhook.Count > 0);
                 Assert.Matches(@"^POST https://discord.com/api/webhooks/123/abc\?wait=true \{""content"":""Bob усоп\\u000aID: 76561198000000001\\u000aВремя: \d{4}-\d\d-\d\d \d\d:\d\d:\d\d [+-]\d\d:\d\d\\u000aСтатус: Забанен"",""allowed_mentions"":\{""parse"":\[\]\}\}$", Assert.Single(webhook.Posts));
             }

@@ -52,6 +52,23 @@ namespace ValheimDeathBan.Tests
         }
 
         [Fact]
+        public void DeathWhileTheAccountsBanIsPendingIsJournalledWithoutASecondBan()
+        {
+            using (InProcessGame game = new InProcessGame())
+            {
+                ZDOID first = game.Join(Bob, "Bob"), second = new ZDOID(first.UserID, 2);
+                ZDOMan.instance.GetZDO(first).Set(ZDOVars.s_dead, true);
+                game.Until(() => game.Log.Contains("character=" + first));
+                ZDOMan.instance.CreateZDO(second).Set(ZDOVars.s_dead, true);
+                ZNet.instance.GetPeers().Single().m_characterID = second;
+                game.Until(() => game.Log.Contains("Death-ban applied"));
+                game.Run(0.5f);
+                Assert.Equal(2, Regex.Matches(game.Journal("deaths.txt"), "id=" + Bob + " ").Count);
+                Assert.Single(Regex.Matches(game.Log, "Death-ban applied"));
+            }
+        }
+
+        [Fact]
         public void AccountAlreadyBannedCausesNoWrite()
         {
             using (InProcessGame game = new InProcessGame())
@@ -86,7 +103,7 @@ namespace ValheimDeathBan.Tests
             {
                 object list = BanList.GetValue(ZNet.instance);
                 BanList.SetValue(ZNet.instance, null);
-                IEnumerator death = game.Plugin.ProcessDeath(new ZDOID(1L, 1U), "Bob", Bob, false, true);
+                IEnumerator death = game.Plugin.ProcessDeath(new ZDOID(1L, 1U), "Bob", Bob, false, true, false);
                 while (death.MoveNext()) if (game.Log.Contains("attempt 1/5")) BanList.SetValue(ZNet.instance, list);
                 Assert.Contains("[Error  :Valheim Death Ban] Failed to death-ban 'Bob' (" + Bob + "), attempt 1/5: System.InvalidOperationException: Native ban list unavailable.", game.Log);
                 Assert.DoesNotContain("attempt 2/5", game.Log);
