@@ -260,11 +260,11 @@ namespace ValheimDeathBan
                 if (dead)
                 {
                     bool exempt = !BanAdmins.Value && DeathBanUtil.IsAdmin(watch.Host);
-                    bool attempt = BanOnDeath.Value;
+                    bool banOnDeath = BanOnDeath.Value;
                     watch.DeathRegistered = true;
-                    bool banPending = !exempt && attempt && !_pendingBans.Add(watch.Host);
+                    bool banPending = !exempt && banOnDeath && !_pendingBans.Add(watch.Host);
                     Log.LogInfo(string.Format("Server death confirmed: player='{0}', id='{1}', character={2}, admin_exempt={3}.", Clean(watch.PlayerName), Clean(watch.Host), item.Key, exempt));
-                    StartCoroutine(ProcessDeath(item.Key, watch.PlayerName, watch.Host, exempt, attempt, banPending));
+                    StartCoroutine(ProcessDeath(item.Key, watch.PlayerName, watch.Host, exempt, banOnDeath, banPending));
                 }
             }
             foreach (ZDOID id in remove) _characters.Remove(id);
