@@ -38,7 +38,6 @@ namespace UnityEngine
             transform = (Transform)AddComponent(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform));
             foreach (Type type in components) if (!typeof(Transform).IsAssignableFrom(type)) AddComponent(type);
         }
-        public bool activeSelf { get { return _active; } }
         public void SetActive(bool value)
         {
             if (_active == value) return;

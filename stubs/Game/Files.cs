@@ -62,9 +62,7 @@ public sealed class SyncedList
         m_lastLoadDate = File.GetLastWriteTimeUtc(path);
     }
 
-    public void Add(string entry) { if (!m_list.Contains(entry)) { m_list.Add(entry); Save(); } }
     public bool Contains(string entry) { return m_list.Contains(entry); }
-    public List<string> GetList() { return m_list; }
 
     public void Save()
     {
